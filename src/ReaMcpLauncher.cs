@@ -38,9 +38,9 @@ internal class ReaMcpLauncher
         if (!string.IsNullOrEmpty(explicitPath)) {
             candidates.Add(explicitPath);
         } else {
-            var localUserData = Environment.GetEnvironmentVariable(prefix + "_USER_DATA") ??
+            var userData = Environment.GetEnvironmentVariable(prefix + "_USER_DATA") ??
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name);
-            var recordedPath = Path.Combine(localUserData, "application-path.txt");
+            var recordedPath = Path.Combine(userData, "application-path.txt");
             if (File.Exists(recordedPath)) {
                 candidates.Add(File.ReadAllText(recordedPath, Encoding.UTF8).Trim());
             }
