@@ -6,8 +6,9 @@ using System.Text;
 using System.Text.Json;
 using Xunit;
 
-// Runs the built plugin/bin/ReaMcpLauncher.exe as an MCP host does, each case in a temp folder of
-// its own that holds a copy of plugin/ and, where needed, of stubs/Example as an installed app.
+// Runs the built plugin/bin/ReaMcpLauncher.exe under Mono as an MCP host does, each case in a temp
+// folder of its own that holds a copy of plugin/ and, where needed, of stubs/Example as an
+// installed app.
 public class LauncherTests : IDisposable
 {
     private static readonly string Root = FindRoot();
@@ -57,11 +58,11 @@ public class LauncherTests : IDisposable
 
     private (int Code, string Output, string Error) Run(string input, params string[] environment) {
         var exe = Path.Combine(temp, "plugin", "bin", "ReaMcpLauncher.exe");
-        var startInfo = new ProcessStartInfo(OperatingSystem.IsWindows() ? exe : "mono") {
+        var startInfo = new ProcessStartInfo("mono") {
             WorkingDirectory = temp, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardInputEncoding = new UTF8Encoding(false), StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
         };
-        if (!OperatingSystem.IsWindows()) startInfo.ArgumentList.Add(exe);
+        startInfo.ArgumentList.Add(exe);
         var variables = startInfo.Environment;
         foreach (var name in variables.Keys.Where(name => name.StartsWith("EXAMPLE_")).ToList()) variables.Remove(name);
         variables.Remove("XDG_CONFIG_HOME");
@@ -120,7 +121,6 @@ public class LauncherTests : IDisposable
 
     [Fact]
     public void FindsTheAppByUninstallRegistration() {
-        if (OperatingSystem.IsWindows()) return;
         var app = InstallApp("app");
         Register("example-versioned", "DisplayName", "Example 1.2.0", "DisplayVersion", "1.2.0",
             "UninstallString", "\"" + Path.Combine(temp, "app", "Uninstall Example.exe") + "\" /currentuser /S");
